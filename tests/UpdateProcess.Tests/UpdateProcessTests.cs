@@ -87,6 +87,11 @@ namespace UpdateProcess.Tests
             return File.ReadAllText(Path.Combine(kiosk, "Log", DateTime.Now.ToString("yyyyMMdd"), "UpdateProcess.Info.log"));
         }
 
+        IEnumerable<string> KioskEntries()
+        {
+            return Array.ConvertAll(Directory.GetFileSystemEntries(kiosk), Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal);
+        }
+
         bool LauncherStarted()
         {
             string launcherLog = Path.Combine(kiosk, "KioskLauncher.log");
@@ -105,7 +110,7 @@ namespace UpdateProcess.Tests
             Assert.True(File.Exists(Path.Combine(updater, Path.GetFileName(package))));
             Assert.Equal("old", File.ReadAllText(Path.Combine(kiosk, "app.txt")));
             Assert.Equal(new[] { "KioskLauncher.log", "KioskLauncher.sh", "Log", "UpdateProcess", "app.txt" },
-                Array.ConvertAll(Directory.GetFileSystemEntries(kiosk), Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+                KioskEntries());
             Assert.Contains("Model Info=", Log());
             Assert.True(LauncherStarted());
         }
@@ -131,7 +136,7 @@ namespace UpdateProcess.Tests
                 Assert.Contains("RegistryRoot", File.ReadAllText(Path.Combine(updater, "UpdateProcess.exe.config")));
                 Assert.False(File.Exists(Path.Combine(updater, "Upgrade.zip")));
                 Assert.Equal(new[] { "Data", "KioskLauncher.log", "KioskLauncher.sh", "Log", "UpdateProcess", "app.txt" },
-                    Array.ConvertAll(Directory.GetFileSystemEntries(kiosk), Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+                    KioskEntries());
                 Assert.Contains("Kill Process [KioskMonitor:", Log());
                 Assert.True(LauncherStarted());
             }
