@@ -31,7 +31,7 @@ namespace UpdateProcess
             var model = RegistryHelper.UpdataJob;
             var logPath = GeneruteLogPath();
             updateLogList.Add($"[{DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss")}] Model Info=[{serializer.Serialize(model)}]");
-            if (model.Upgraded)
+            if (model == null || model.Upgraded)
             {
                 updateLogList.Add($"[{DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss")}] Update Done");
                 File.AppendAllLines(logPath, updateLogList.ToArray());
@@ -44,6 +44,7 @@ namespace UpdateProcess
                 try
                 {
                     File.AppendAllLines(logPath, updateLogList.ToArray());
+                    updateLogList.Clear();
                     #region 升版開始
                     if (ExtractFile(model, ref updateLogList))
                     {
@@ -117,15 +118,15 @@ namespace UpdateProcess
             using (ZipArchive archive = ZipFile.OpenRead(zipPath))
             {
                 var parantPath = $"{currentPath}\\..";
-                var extractPath = $"{currentPath}\\..\\{DateTime.Now.ToString("yyyymmddHHmmss")}";
-                var backupPath = Path.GetFullPath($"{currentPath}\\..\\backup{DateTime.Now.ToString("yyyymmddHHmmss")}");
+                var extractPath = $"{currentPath}\\..\\{DateTime.Now.ToString("yyyyMMddHHmmss")}";
+                var backupPath = Path.GetFullPath($"{currentPath}\\..\\backup{DateTime.Now.ToString("yyyyMMddHHmmss")}");
                 //備份
                 Backup(backupPath, ref updateLog);
                 try
                 {
                     //解壓縮到目錄
                     archive.ExtractToDirectory(extractPath);
-                    CopyDirectory(extractPath, parantPath, ref updateLog);
+                    CopyDirectory(extractPath, parantPath, ref updateLog, true);
                 }
                 catch (Exception ex)
                 {
@@ -148,7 +149,7 @@ namespace UpdateProcess
 
 
 
-        protected static void CopyDirectory(string SourceFolder, string DestinationFolder, ref List<string> updateLog)
+        protected static void CopyDirectory(string SourceFolder, string DestinationFolder, ref List<string> updateLog, bool throwOnError = false)
         {
             if (Directory.Exists(SourceFolder))
             {
@@ -170,7 +171,7 @@ namespace UpdateProcess
                         File.Copy(f.FullName, $"{DestinationFolder}{Path.DirectorySeparatorChar}{f.Name}", true);
                         Console.WriteLine(string.Format("Move File From [{0}] to [{1}] ", f.FullName, $"{DestinationFolder}{Path.DirectorySeparatorChar}{f.Name}"));
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!throwOnError)
                     {
                         updateLog.Add($"[{DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss")}]  Extract File  Fail ;Message=[{ex}]");
                     }
@@ -184,10 +185,10 @@ namespace UpdateProcess
                         {
                             continue;
                         }
-                        CopyDirectory(f.FullName, $"{DestinationFolder}{Path.DirectorySeparatorChar}{f.Name}", ref updateLog);
+                        CopyDirectory(f.FullName, $"{DestinationFolder}{Path.DirectorySeparatorChar}{f.Name}", ref updateLog, throwOnError);
                         Console.WriteLine(string.Format("Move Directory From [{0}] to [{1}] ", f.FullName, $"{DestinationFolder}{Path.DirectorySeparatorChar}{f.Name}"));
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!throwOnError)
                     {
                         updateLog.Add($"[{DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss")}]  Extract File  Fail ;Message=[{ex}]");
                     }

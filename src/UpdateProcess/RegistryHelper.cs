@@ -49,7 +49,7 @@ namespace UpdateProcess
 
         public static T GetRegistryByKey<T>(string key)
         {
-            if (RegistryRoot != null && !string.IsNullOrWhiteSpace(RegistryRoot.GetValue(key).ToString()))
+            if (RegistryRoot != null && !string.IsNullOrWhiteSpace(RegistryRoot.GetValue(key)?.ToString()))
             {
                 return serializer.Deserialize<T>(RegistryRoot.GetValue(key).ToString());
             }
@@ -65,6 +65,7 @@ namespace UpdateProcess
                 {
                     Microsoft.Win32.RegistryKey configuation = RegistryRoot.OpenSubKey(subKey);
                     object value = configuation.GetValue(key);
+                    configuation.Dispose();
                     if (value != null && !string.IsNullOrWhiteSpace(value.ToString()))
                     {
                         return value.ToString();
@@ -106,6 +107,10 @@ namespace UpdateProcess
                 }
             }
             configuation.SetValue(key, value);
+            if (configuation != RegistryRoot)
+            {
+                configuation.Dispose();
+            }
         }
 
 

@@ -151,6 +151,23 @@ namespace UpdateProcess.Tests
         }
 
         [Fact]
+        public void FileInUseRollsBackAndKeepsPackage()
+        {
+            string scanner = Path.Combine(kiosk, "Scanner");
+            File.Copy("/bin/sleep", scanner);
+            string package = Package("Upgrade.zip", "app.txt", "new", "Scanner", "new");
+            Dictionary<string, object> job;
+            using (var running = Start(scanner, "60"))
+            {
+                job = Update(package);
+                running.Kill();
+            }
+            File.Delete(scanner);
+
+            AssertFailedAndKept(job, package, "Rollback");
+        }
+
+        [Fact]
         public void CorruptPackageFailsWithException()
         {
             string package = Path.Combine(root, "Corrupt.zip");
