@@ -14,7 +14,7 @@ namespace UpdateProcess
         protected static JavaScriptSerializer serializer = new JavaScriptSerializer();
         protected static List<string> ModuleNames = new List<string> { "KioskCommand", "KioskLauncher", "KioskClient", "KioskMonitor" };
         protected static string currentPath = Path.GetDirectoryName(Assembly.GetAssembly(typeof(Program)).Location);
-        protected static string GeneruteLogPath()
+        protected static string GenerateLogPath()
         {
             var logDir = $"{currentPath}\\..\\Log\\{DateTime.Now.ToString("yyyyMMdd")}";
             if (!Directory.Exists(logDir))
@@ -29,7 +29,7 @@ namespace UpdateProcess
             List<string> updateLogList = new List<string>();
 
             var model = RegistryHelper.UpdataJob;
-            var logPath = GeneruteLogPath();
+            var logPath = GenerateLogPath();
             updateLogList.Add($"[{DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss")}] Model Info=[{serializer.Serialize(model)}]");
             if (model == null || model.Upgraded)
             {
@@ -117,7 +117,7 @@ namespace UpdateProcess
             updateLog.Add($"[{DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss")}]  ZipFile FullPath [{zipPath}]");
             using (ZipArchive archive = ZipFile.OpenRead(zipPath))
             {
-                var parantPath = $"{currentPath}\\..";
+                var parentPath = $"{currentPath}\\..";
                 var extractPath = $"{currentPath}\\..\\{DateTime.Now.ToString("yyyyMMddHHmmss")}";
                 var backupPath = Path.GetFullPath($"{currentPath}\\..\\backup{DateTime.Now.ToString("yyyyMMddHHmmss")}");
                 //備份
@@ -126,7 +126,7 @@ namespace UpdateProcess
                 {
                     //解壓縮到目錄
                     archive.ExtractToDirectory(extractPath);
-                    CopyDirectory(extractPath, parantPath, ref updateLog, true);
+                    CopyDirectory(extractPath, parentPath, ref updateLog, true);
                 }
                 catch (Exception ex)
                 {
@@ -155,11 +155,11 @@ namespace UpdateProcess
             {
                 if (!Directory.Exists(DestinationFolder))
                     Directory.CreateDirectory(DestinationFolder);
-                string excuteFile = new DirectoryInfo(DestinationFolder).FullName;
+                string destinationFullPath = new DirectoryInfo(DestinationFolder).FullName;
                 DirectoryInfo directory = new DirectoryInfo(SourceFolder);
 
-                var filesList = directory.GetFiles().Where(f => Path.GetDirectoryName(f.FullName) != excuteFile&& !f.FullName.StartsWith(currentPath)).ToList();
-                var folders = directory.GetDirectories().Where(d => d.FullName != excuteFile).ToList();
+                var filesList = directory.GetFiles().Where(f => Path.GetDirectoryName(f.FullName) != destinationFullPath&& !f.FullName.StartsWith(currentPath)).ToList();
+                var folders = directory.GetDirectories().Where(d => d.FullName != destinationFullPath).ToList();
                 foreach (var f in filesList)
                 {
                     try
