@@ -63,9 +63,9 @@ namespace UpdateProcess
             {
                 if (!string.IsNullOrWhiteSpace(subKey))
                 {
-                    Microsoft.Win32.RegistryKey configuation = RegistryRoot.OpenSubKey(subKey);
-                    object value = configuation.GetValue(key);
-                    configuation.Dispose();
+                    Microsoft.Win32.RegistryKey configuration = RegistryRoot.OpenSubKey(subKey);
+                    object value = configuration.GetValue(key);
+                    configuration.Dispose();
                     if (value != null && !string.IsNullOrWhiteSpace(value.ToString()))
                     {
                         return value.ToString();
@@ -97,19 +97,19 @@ namespace UpdateProcess
         }
         public static void SetRegistryByKey(string key, string value, string subKey = "")
         {
-            Microsoft.Win32.RegistryKey configuation = RegistryRoot;
+            Microsoft.Win32.RegistryKey configuration = RegistryRoot;
             if (!string.IsNullOrWhiteSpace(subKey))
             {
-                configuation = RegistryRoot.OpenSubKey(subKey, true);
-                if (configuation == null)
+                configuration = RegistryRoot.OpenSubKey(subKey, true);
+                if (configuration == null)
                 {
-                    configuation = RegistryRoot.CreateSubKey(subKey);
+                    configuration = RegistryRoot.CreateSubKey(subKey);
                 }
             }
-            configuation.SetValue(key, value);
-            if (configuation != RegistryRoot)
+            configuration.SetValue(key, value);
+            if (configuration != RegistryRoot)
             {
-                configuation.Dispose();
+                configuration.Dispose();
             }
         }
 
