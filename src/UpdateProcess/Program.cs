@@ -28,7 +28,7 @@ namespace UpdateProcess
         {
             List<string> updateLogList = new List<string>();
 
-            var model = RegistryHelper.UpdataJob;
+            var model = RegistryHelper.UpdateJob;
             var logPath = GenerateLogPath();
             updateLogList.Add($"[{DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss")}] Model Info=[{serializer.Serialize(model)}]");
             if (model == null || model.Upgraded)
@@ -65,9 +65,9 @@ namespace UpdateProcess
                     model.IsFail = true;
                     model.Exceipton = ex.ToString();
                 }
-                RegistryHelper.UpdataJob = model;
+                RegistryHelper.UpdateJob = model;
                 File.AppendAllLines(logPath, updateLogList.ToArray());
-                Process.Start(RegistryHelper.GetStartModulPath());
+                Process.Start(RegistryHelper.GetStartModulePath());
             }
         }
 

@@ -30,8 +30,8 @@ namespace UpdateProcess
                 RegistryRoot.Flush();
             }
         }
-        public static string GetStartModulPath() => GetRegistryByKey("KioskLauncher_StartPath", ModuleInfoKey);
-        public static UpgradeInfoDataModel UpdataJob
+        public static string GetStartModulePath() => GetRegistryByKey("KioskLauncher_StartPath", ModuleInfoKey);
+        public static UpgradeInfoDataModel UpdateJob
         {
             get
             {

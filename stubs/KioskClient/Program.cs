@@ -14,12 +14,12 @@ namespace KioskClient
         {
             if (args.Length == 0)
             {
-                Console.WriteLine(new JavaScriptSerializer().Serialize(RegistryHelper.UpdataJob));
+                Console.WriteLine(new JavaScriptSerializer().Serialize(RegistryHelper.UpdateJob));
                 return;
             }
             string packageName = Path.GetFileName(args[0]);
             File.Copy(args[0], Path.Combine(args[1], packageName), true);
-            RegistryHelper.UpdataJob = new UpgradeInfoDataModel { PackageName = packageName, Downloaded = true, ExecuteNow = true };
+            RegistryHelper.UpdateJob = new UpgradeInfoDataModel { PackageName = packageName, Downloaded = true, ExecuteNow = true };
             RegistryHelper.SetRegistryByKey("KioskLauncher_StartPath", Path.GetFullPath(args[2]), "KioskClientModuleInfo");
         }
     }
